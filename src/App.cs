@@ -18,7 +18,7 @@ using System;
 
 namespace ZenroFen;
 
-public class App : Application
+public partial class App : Application
 {
     private MainWindow? _mainWindow;
     /// <summary>

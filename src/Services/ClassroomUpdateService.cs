@@ -17,7 +17,7 @@ internal sealed class ClassroomUpdateService : IDisposable
     /// <summary>
     /// Base address for both the latest-release query and the Velopack feed path.
     /// </summary>
-    internal const string UpdateRoot = "https://core.classroom.example/api/v1/external/classroom-app/update";
+    internal static readonly string UpdateRoot = Environment.GetEnvironmentVariable("ZENROFEN_UPDATE_ROOT") ?? "https://core.classroom.example/api/v1/external/classroom-app/update";
     private readonly UpdateActivity _activity;
     private readonly ITcpClientService _tcpClient;
     private readonly CancellationTokenSource _stop = new();
@@ -91,7 +91,7 @@ internal sealed class ClassroomUpdateService : IDisposable
                         }
 
                         Report(latest.Release.Version + " indiriliyor");
-                        await manager.DownloadUpdatesAsync(update, token: token);
+                        await manager.DownloadUpdatesAsync(update, cancelToken: token);
                         Report(latest.Release.Version + " hazır, boşta bekleniyor");
                         // Up to 30 tries ten seconds apart, about five minutes in all; if none
                         // gets through, the next pass runs the whole check again.

@@ -507,6 +507,31 @@ public partial class MainViewModel : ViewModelBase, IDisposable
         return latestServer ?? newestPending ?? group.OrderByDescending(item => item.CreatedDate).First();
     }
 
+    private async Task ProcessAnnouncementsAsync(CancellationToken cancellationToken)
+    {
+        // Lets the constructor finish before the worker starts reading.
+        await Task.Yield();
+        try
+        {
+            await foreach (var job in _announcementQueue.Reader.ReadAllAsync(cancellationToken))
+            {
+                // The access changed after this job was queued.
+                if (job.AccessToken.IsCancellationRequested) continue;
+                try
+                {
+                    await _audioPlayerService.PlayAsync(job.NameSound, job.AccessToken);
+                    await _audioPlayerService.PlayAsync(job.SurnameSound, job.AccessToken);
+                }
+                catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested) { }
+                catch (Exception ex) when (ex is not OperationCanceledException)
+                {
+                    Console.WriteLine("Anons çalınamadı: " + ex.Message);
+                }
+            }
+        }
+        catch (OperationCanceledException) { }
+    }
+
     private static Bitmap? CreateBitmap(byte[]? imageBytes)
     {
         // Null or empty bytes give null without attempting to decode.

@@ -1,0 +1,9 @@
+/*
+ * Turns the computer off.
+ */
+namespace ZenroFen.Services;
+
+public interface ISystemPowerService
+{
+    void Shutdown();
+}
