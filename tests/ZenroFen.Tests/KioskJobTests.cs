@@ -1,0 +1,96 @@
+using Avalonia.Headless.XUnit;
+using ZenroFen.Services;
+using ZenroFen.ViewModels;
+
+namespace ZenroFen.Tests;
+
+public class KioskJobTests
+{
+    private static (MainViewModel Model, TcpClientService Client, RecordingPlayer Player) Connect(KioskProcess kiosk, string identityFolder)
+    {
+        var settings = new MemorySettings { Settings = { KioskPort = kiosk.Port } };
+        var client = new TcpClientService(settings, Path.Combine(identityFolder, "identity.json"));
+        var player = new RecordingPlayer();
+        return (new MainViewModel(client, settings, player, startupService: new RecordingStartup()), client, player);
+    }
+
+    [AvaloniaFact]
+    public async Task Connects_takes_access_and_reconnects_after_the_kiosk_restarts()
+    {
+        TcpClientService.ReconnectDelay = TimeSpan.FromMilliseconds(200);
+        var kiosk = new KioskProcess();
+        var (model, client, _) = Connect(kiosk, kiosk.Folder);
+        await Wait.Until(() => model.IsConnected, "connection");
+        Assert.Equal("127.0.0.1", model.ConnectedIpAddress);
+        kiosk.Send("access role=Classroom class=1 enabled=on");
+        await Wait.Until(() => model.AccessLabel == "3-A", "classroom access");
+        kiosk.Send("access role=Manager");
+        await Wait.Until(() => model.AccessLabel == "Yönetici — tüm okul", "manager access");
+
+        kiosk.Dispose();
+        await Wait.Until(() => !model.IsConnected, "waiting state");
+        using var again = new KioskProcess(kiosk.Folder, kiosk.Port);
+        await Wait.Until(() => model.IsConnected, "reconnection");
+        await client.StopAsync(CancellationToken.None);
+    }
+
+    [AvaloniaFact]
+    public async Task A_different_kiosk_key_is_refused_after_the_first_contact()
+    {
+        TcpClientService.ReconnectDelay = TimeSpan.FromMilliseconds(200);
+        var identityFolder = Directory.CreateTempSubdirectory("zenrofen-device").FullName;
+        var kiosk = new KioskProcess();
+        var (model, client, _) = Connect(kiosk, identityFolder);
+        await Wait.Until(() => model.IsConnected, "first contact");
+        kiosk.Dispose();
+        await Wait.Until(() => !model.IsConnected, "waiting state");
+        using var other = new KioskProcess(port: kiosk.Port);
+        await Task.Delay(1500);
+        Assert.False(model.IsConnected);
+        await client.StopAsync(CancellationToken.None);
+    }
+
+    [AvaloniaFact]
+    public async Task Scans_fill_the_lists_of_the_assigned_classroom_and_announce_name_then_surname()
+    {
+        using var kiosk = new KioskProcess();
+        var (model, client, player) = Connect(kiosk, kiosk.Folder);
+        await Wait.Until(() => model.IsConnected, "connection");
+        kiosk.Send("access role=Classroom class=1 enabled=on announce=on");
+        await Wait.Until(() => model.AccessLabel == "3-A", "classroom access");
+        var sounds = $"name-sound={kiosk.File("n1", "Ayşe")} surname-sound={kiosk.File("s1", "Yılmaz")}";
+        kiosk.Send($"scan student=101 in {sounds}");
+        kiosk.Send($"scan student=102 out name-sound={kiosk.File("n2", "Mehmet")} surname-sound={kiosk.File("s2", "Kaya")}");
+        kiosk.Send("scan student=201 in name-sound=" + kiosk.File("n3", "Zeynep"));
+        await Wait.Until(() => model.StudentsLeftToday.Count == 1 && player.Played.Count >= 4, "two scans");
+        Assert.Equal(["Ayşe Yılmaz"], model.StudentsInClass.Select(s => s.FullName));
+        Assert.Equal(["Mehmet Kaya"], model.StudentsLeftToday.Select(s => s.FullName));
+        await Task.Delay(500);
+        Assert.Equal(["Ayşe", "Yılmaz", "Mehmet", "Kaya"], player.Played);
+
+        kiosk.Send("access announce=off");
+        await Task.Delay(500);
+        kiosk.Send($"scan student=101 out {sounds}");
+        await Wait.Until(() => model.StudentsLeftToday.Count == 2, "third scan");
+        await Task.Delay(300);
+        Assert.Equal(4, player.Played.Count);
+        await client.StopAsync(CancellationToken.None);
+    }
+
+    [AvaloniaFact]
+    public async Task A_rename_is_synced_with_the_kiosk_and_an_empty_name_is_refused()
+    {
+        using var kiosk = new KioskProcess();
+        var (model, client, _) = Connect(kiosk, kiosk.Folder);
+        await Wait.Until(() => model.IsConnected, "connection");
+        kiosk.Send("access role=Classroom class=1 enabled=on");
+        await Wait.Until(() => model.AccessLabel == "3-A" && model.ComputerNameReady, "classroom access");
+        model.ComputerName = "Sınıf Tahtası";
+        await model.SaveComputerNameCommand.ExecuteAsync(null);
+        Assert.Equal("Ad kaydedildi ve panelle eşitlendi.", model.ComputerNameStatus);
+        model.ComputerName = "  ";
+        await model.SaveComputerNameCommand.ExecuteAsync(null);
+        Assert.Equal("1–120 karakterlik bir bilgisayar adı girin.", model.ComputerNameStatus);
+        await client.StopAsync(CancellationToken.None);
+    }
+}
