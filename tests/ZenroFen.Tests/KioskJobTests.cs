@@ -14,16 +14,21 @@ public class KioskJobTests
         return (new MainViewModel(client, settings, player, startupService: new RecordingStartup()), client, player);
     }
 
+    private static async Task AssignClassroomAsync(KioskProcess kiosk, MainViewModel model, string switches = "")
+    {
+        await Wait.Until(() => model.IsConnected, "connection");
+        kiosk.Send("access role=Classroom class=1 enabled=on " + switches);
+        await Wait.Until(() => model.AccessLabel == "3-A", "classroom access");
+    }
+
     [AvaloniaFact]
     public async Task Connects_takes_access_and_reconnects_after_the_kiosk_restarts()
     {
         TcpClientService.ReconnectDelay = TimeSpan.FromMilliseconds(200);
         var kiosk = new KioskProcess();
         var (model, client, _) = Connect(kiosk, kiosk.Folder);
-        await Wait.Until(() => model.IsConnected, "connection");
+        await AssignClassroomAsync(kiosk, model);
         Assert.Equal("127.0.0.1", model.ConnectedIpAddress);
-        kiosk.Send("access role=Classroom class=1 enabled=on");
-        await Wait.Until(() => model.AccessLabel == "3-A", "classroom access");
         kiosk.Send("access role=Manager");
         await Wait.Until(() => model.AccessLabel == "Yönetici — tüm okul", "manager access");
 
@@ -55,9 +60,7 @@ public class KioskJobTests
     {
         using var kiosk = new KioskProcess();
         var (model, client, player) = Connect(kiosk, kiosk.Folder);
-        await Wait.Until(() => model.IsConnected, "connection");
-        kiosk.Send("access role=Classroom class=1 enabled=on announce=on");
-        await Wait.Until(() => model.AccessLabel == "3-A", "classroom access");
+        await AssignClassroomAsync(kiosk, model, "announce=on");
         var sounds = $"name-sound={kiosk.File("n1", "Ayşe")} surname-sound={kiosk.File("s1", "Yılmaz")}";
         kiosk.Send($"scan student=101 in {sounds}");
         kiosk.Send($"scan student=102 out name-sound={kiosk.File("n2", "Mehmet")} surname-sound={kiosk.File("s2", "Kaya")}");
@@ -82,9 +85,8 @@ public class KioskJobTests
     {
         using var kiosk = new KioskProcess();
         var (model, client, _) = Connect(kiosk, kiosk.Folder);
-        await Wait.Until(() => model.IsConnected, "connection");
-        kiosk.Send("access role=Classroom class=1 enabled=on");
-        await Wait.Until(() => model.AccessLabel == "3-A" && model.ComputerNameReady, "classroom access");
+        await AssignClassroomAsync(kiosk, model);
+        await Wait.Until(() => model.ComputerNameReady, "computer name");
         model.ComputerName = "Sınıf Tahtası";
         await model.SaveComputerNameCommand.ExecuteAsync(null);
         Assert.Equal("Ad kaydedildi ve panelle eşitlendi.", model.ComputerNameStatus);
