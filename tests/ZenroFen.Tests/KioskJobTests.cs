@@ -1,14 +1,19 @@
+using Avalonia;
 using Avalonia.Headless.XUnit;
+using Avalonia.Media.Imaging;
+using Avalonia.Platform;
 using ZenroFen.Services;
 using ZenroFen.ViewModels;
+using ZenroFen.Views;
 
 namespace ZenroFen.Tests;
 
 public class KioskJobTests
 {
-    private static (MainViewModel Model, TcpClientService Client, RecordingPlayer Player) Connect(KioskProcess kiosk, string identityFolder)
+    private static (MainViewModel Model, TcpClientService Client, RecordingPlayer Player) Connect(KioskProcess kiosk, string identityFolder, MemorySettings? settings = null)
     {
-        var settings = new MemorySettings { Settings = { KioskPort = kiosk.Port } };
+        settings ??= new MemorySettings();
+        settings.Settings.KioskPort = kiosk.Port;
         var client = new TcpClientService(settings, Path.Combine(identityFolder, "identity.json"));
         var player = new RecordingPlayer();
         return (new MainViewModel(client, settings, player, startupService: new RecordingStartup()), client, player);
@@ -77,6 +82,30 @@ public class KioskJobTests
         await Wait.Until(() => model.StudentsLeftToday.Count == 2, "third scan");
         await Task.Delay(300);
         Assert.Equal(4, player.Played.Count);
+        await client.StopAsync(CancellationToken.None);
+    }
+
+    [AvaloniaFact]
+    public async Task A_new_card_shows_its_pictures_and_brings_the_hidden_window_back()
+    {
+        using var kiosk = new KioskProcess();
+        var settings = new MemorySettings { Settings = { ShowOnNewCard = true } };
+        var (model, client, _) = Connect(kiosk, kiosk.Folder, settings);
+        var window = new MainWindow(model, settings);
+        window.Show();
+        await AssignClassroomAsync(kiosk, model);
+        window.Hide();
+        string Png(string name, int width)
+        {
+            var path = Path.Combine(kiosk.Folder, name);
+            using var bitmap = new WriteableBitmap(new PixelSize(width, 2), new Vector(96, 96), PixelFormat.Bgra8888, AlphaFormat.Premul);
+            bitmap.Save(path);
+            return path;
+        }
+        kiosk.Send($"scan student=101 in student-image={Png("a.png", 3)} parent-image={Png("b.png", 4)} camera-image={Png("c.png", 5)}");
+        await Wait.Until(() => model.CameraImage != null, "pictures");
+        Assert.Equal([3, 4, 5], new[] { model.StudentImage, model.ParentImage, model.CameraImage }.Select(image => image?.PixelSize.Width));
+        Assert.True(window.IsVisible);
         await client.StopAsync(CancellationToken.None);
     }
 
