@@ -1,4 +1,7 @@
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
 using ZenroFen.Services;
 using ZenroFen.ViewModels;
 
@@ -80,6 +83,43 @@ public class ServiceTests
         await settings.SaveAsync(new AppSettings { ShowOnNewCard = true, WindowMode = "FullScreen", StartAtLogin = false });
         var loaded = await new SettingsService(path).LoadAsync();
         Assert.Equal((true, "FullScreen", false), (loaded.ShowOnNewCard, loaded.WindowMode, loaded.StartAtLogin));
+    }
+
+    [AvaloniaFact]
+    public void Closing_hides_the_window_the_tray_opens_it_again_and_exits()
+    {
+        var config = Directory.CreateTempSubdirectory("zenrofen-app").FullName;
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
+        Task.Run(() => new SettingsService().SaveAsync(new AppSettings { KioskPort = 1 })).Wait();
+        var desktop = new ClassicDesktopStyleApplicationLifetime();
+        var app = new App { ApplicationLifetime = desktop };
+        app.Initialize();
+        app.OnFrameworkInitializationCompleted();
+        var window = desktop.MainWindow!;
+        void Click(string header) => ((INativeMenuItemExporterEventsImplBridge)TrayIcon.GetIcons(app)![0].Menu!.Items
+            .OfType<NativeMenuItem>().First(item => item.Header == header)).RaiseClicked();
+        Exception? failure = null;
+        var exitClicked = false;
+        // Start shows the main window and runs the loop until the lifetime shuts down, which also
+        // stops the dispatcher; so the steps run inside it and this test awaits nothing.
+        Dispatcher.UIThread.Post(async () =>
+        {
+            try
+            {
+                await Wait.Until(() => window.IsVisible, "start");
+                window.Close();
+                await Wait.Until(() => !window.IsVisible, "close to tray");
+                Click("Uygulamayı Aç");
+                await Wait.Until(() => window.IsVisible, "open from the tray");
+                exitClicked = true;
+                Click("Çıkış");
+                await Wait.Until(() => false, "exit");
+            }
+            catch (Exception exception) { failure = exception; desktop.Shutdown(); }
+        });
+        desktop.Start();
+        Assert.Null(failure);
+        Assert.True(exitClicked && !window.IsVisible);
     }
 
     [AvaloniaFact]
