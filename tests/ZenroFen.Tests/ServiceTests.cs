@@ -113,7 +113,7 @@ public class ServiceTests
                 await Wait.Until(() => window.IsVisible, "open from the tray");
                 exitClicked = true;
                 Click("Çıkış");
-                await Wait.Until(() => false, "exit");
+                await Wait.Until(() => false, "exit"); // never resumes once the exit stops the loop
             }
             catch (Exception exception) { failure = exception; desktop.Shutdown(); }
         });
