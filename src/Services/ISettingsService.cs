@@ -5,16 +5,24 @@ namespace ZenroFen.Services;
 
 public interface ISettingsService
 {
+    private static readonly SemaphoreSlim UpdateGate = new(1, 1);
+
     Task<AppSettings> LoadAsync();
     Task SaveAsync(AppSettings settings);
 
     /// <summary>
-    /// Applies the change to a freshly loaded copy; if the change throws, nothing is saved.
+    /// Applies the change to a freshly loaded copy; if the change throws, nothing is saved. Updates
+    /// run one at a time, so one update never saves over another's change.
     /// </summary>
     public async Task UpdateAsync(Action<AppSettings> change)
     {
-        var settings = await LoadAsync();
-        change(settings);
-        await SaveAsync(settings);
+        await UpdateGate.WaitAsync();
+        try
+        {
+            var settings = await LoadAsync();
+            change(settings);
+            await SaveAsync(settings);
+        }
+        finally { UpdateGate.Release(); }
     }
 }

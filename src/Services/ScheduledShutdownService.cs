@@ -52,8 +52,7 @@ public sealed class ScheduledShutdownService : IDisposable
             var settings = await _settings.LoadAsync();
             var today = now.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
             if (settings.LastAutoShutdownAttemptDate == today) return;
-            settings.LastAutoShutdownAttemptDate = today;
-            await _settings.SaveAsync(settings);
+            await _settings.UpdateAsync(stored => stored.LastAutoShutdownAttemptDate = today);
             StatusChanged?.Invoke(this, $"Otomatik kapanma: bilgisayar kapatılıyor ({time:HH:mm})");
             _power.Shutdown();
         }

@@ -45,6 +45,16 @@ public class ServiceTests
         await restarted.CheckAsync();
         Assert.Equal(1, power.Calls);
         Assert.Equal("2026-12-24", settings.Settings.LastAutoShutdownAttemptDate);
+
+        // The first access message starts a check and saves the kiosk's name at the same time.
+        ISettingsService file = new SettingsService(Path.Combine(Directory.CreateTempSubdirectory("zenrofen-settings").FullName, "settings.json"));
+        await file.SaveAsync(new AppSettings());
+        var first = new Power();
+        new ScheduledShutdownService(first, file, clock).SetAccess(access);
+        await file.UpdateAsync(stored => stored.ComputerName = "Lab-1");
+        await Wait.Until(() => first.Calls == 1, "shutdown");
+        var saved = await file.LoadAsync();
+        Assert.Equal(("Lab-1", "2026-12-24"), (saved.ComputerName, saved.LastAutoShutdownAttemptDate));
     }
 
     [Fact]
