@@ -144,14 +144,14 @@ public sealed class TcpClientService : ITcpClientService
         var hello = await ReadAsync(reader, timeout.Token);
         if (hello.ServerKey is null || hello.Challenge is null || !ComputerIdentity.Verify(hello.ServerKey, nonce, hello.Signature ?? ""))
             throw new InvalidDataException("Kiosk kimliği doğrulanamadı.");
+        if (accessToken is not null && !ClassroomSessionSecurity.VerifyProof(accessToken, "kiosk", nonce, hello.Proof ?? ""))
+            throw new InvalidDataException("Kiosk sınıf anahtarını kanıtlayamadı.");
         if (identity.PinnedServerKey is null)
         {
             identity.PinnedServerKey = hello.ServerKey;
             await identity.SaveAsync(_identityPath, timeout.Token);
         }
         else if (identity.PinnedServerKey != hello.ServerKey) throw new InvalidDataException("Kiosk anahtarı değişmiş; bağlantı reddedildi.");
-        if (accessToken is not null && !ClassroomSessionSecurity.VerifyProof(accessToken, "kiosk", nonce, hello.Proof ?? ""))
-            throw new InvalidDataException("Kiosk sınıf anahtarını kanıtlayamadı.");
 
         await WriteAsync(writer, new SessionHandshake
         {

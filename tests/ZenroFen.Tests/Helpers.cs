@@ -46,13 +46,13 @@ internal sealed class KioskProcess : IDisposable
     public int Port { get; }
     public string Folder { get; }
 
-    public KioskProcess(string? folder = null, int port = 0)
+    public KioskProcess(string? folder = null, int port = 0, string? token = null)
     {
         Folder = folder ?? Directory.CreateTempSubdirectory("zenrofen-kiosk").FullName;
         Port = port != 0 ? port : FreePort();
         var root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../.."));
         var start = new ProcessStartInfo("dotnet", [Path.Combine(root, "stubs/Kiosk/bin/Debug/net10.0/Kiosk.dll"),
-            "--port", Port.ToString(), "--data", Path.Combine(root, "stubs/Kiosk/data"), "--state", Folder])
+            "--port", Port.ToString(), "--data", Path.Combine(root, "stubs/Kiosk/data"), "--state", Folder, .. token is null ? Array.Empty<string>() : ["--token", token]])
         { RedirectStandardInput = true, RedirectStandardOutput = true };
         _process = Process.Start(start)!;
         _process.StandardOutput.ReadLine();

@@ -49,12 +49,16 @@ public class KioskJobTests
     {
         TcpClientService.ReconnectDelay = TimeSpan.FromMilliseconds(200);
         var identityFolder = Directory.CreateTempSubdirectory("zenrofen-device").FullName;
-        var kiosk = new KioskProcess();
-        var (model, client, _) = Connect(kiosk, identityFolder);
+        var settings = new MemorySettings { Settings = { ClassroomAccessToken = "sınıf-1", SelectedClassroomId = 1 } };
+        var wrongToken = new KioskProcess(token: "başka-okul");
+        var (model, client, _) = Connect(wrongToken, identityFolder, settings);
+        await Wait.Until(() => model.StatusText.EndsWith("Kiosk sınıf anahtarını kanıtlayamadı."), "refused classroom proof");
+        wrongToken.Dispose();
+        var kiosk = new KioskProcess(port: wrongToken.Port, token: "sınıf-1");
         await Wait.Until(() => model.IsConnected, "first contact");
         kiosk.Dispose();
         await Wait.Until(() => !model.IsConnected, "waiting state");
-        using var other = new KioskProcess(port: kiosk.Port);
+        using var other = new KioskProcess(port: kiosk.Port, token: "sınıf-1");
         await Task.Delay(1500);
         Assert.False(model.IsConnected);
         await client.StopAsync(CancellationToken.None);
