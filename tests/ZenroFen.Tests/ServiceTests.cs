@@ -78,6 +78,7 @@ public class ServiceTests
         var config = Directory.CreateTempSubdirectory("zenrofen-config").FullName;
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
         var entry = Path.Combine(config, "autostart", "ZenroFen.desktop");
+        await new StartupService().ApplyAsync(false);
         await new StartupService().ApplyAsync(true);
         Assert.Contains("Exec=\"" + Environment.ProcessPath + "\"", File.ReadAllText(entry));
         await new StartupService().ApplyAsync(false);
