@@ -1,9 +1,10 @@
 /*
  * Starts a tray-resident desktop app. Once the framework is ready, it builds a singleton service
  * container, shows one shared main window, and starts the update and scheduled-shutdown services.
- * Both services are disposed when the desktop lifetime exits. Closing the window only hides it,
- * and the tray and dock menu handlers reopen it or end the process. Exit sets _isExitRequested and
- * detaches the closing handler before calling Shutdown, so the final close is not cancelled.
+ * Both services are disposed when the desktop lifetime exits. Closing the window only hides it
+ * (unless the operating system ends the session), and the tray and dock menu handlers reopen it or
+ * end the process. Exit sets _isExitRequested and detaches the closing handler before calling
+ * Shutdown, so the final close is not cancelled.
  */
 using Avalonia;
 using Avalonia.Controls;
@@ -22,7 +23,8 @@ public partial class App : Application
 {
     private MainWindow? _mainWindow;
     /// <summary>
-    /// Set only by ExitApplication; while it is false, every window close is turned into a hide.
+    /// Set only by ExitApplication; while it is false, a window close is turned into a hide, unless
+    /// the application or the operating system is shutting down.
     /// </summary>
     private bool _isExitRequested;
 
@@ -71,7 +73,7 @@ public partial class App : Application
 
     private void MainWindow_OnClosing(object? sender, WindowClosingEventArgs e)
     {
-        if (_isExitRequested)
+        if (_isExitRequested || e.CloseReason is WindowCloseReason.ApplicationShutdown or WindowCloseReason.OSShutdown)
             return;
 
         e.Cancel = true;

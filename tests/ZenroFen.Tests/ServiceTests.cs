@@ -96,8 +96,8 @@ public class ServiceTests
         Assert.Equal((true, "FullScreen", false), (loaded.ShowOnNewCard, loaded.WindowMode, loaded.StartAtLogin));
     }
 
-    [AvaloniaFact]
-    public void Closing_hides_the_window_the_tray_opens_it_again_and_exits()
+    [AvaloniaTheory, InlineData(true), InlineData(false)]
+    public void Closing_hides_the_window_the_tray_opens_it_again_and_exits(bool fromTray)
     {
         var config = Directory.CreateTempSubdirectory("zenrofen-app").FullName;
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
@@ -123,7 +123,8 @@ public class ServiceTests
                 Click("Uygulamayı Aç");
                 await Wait.Until(() => window.IsVisible, "open from the tray");
                 exitClicked = true;
-                Click("Çıkış");
+                if (fromTray) Click("Çıkış");
+                else Assert.True(desktop.TryShutdown()); // as when the operating system ends the session
                 await Wait.Until(() => false, "exit"); // never resumes once the exit stops the loop
             }
             catch (Exception exception) { failure = exception; desktop.Shutdown(); }
