@@ -17,7 +17,7 @@ public sealed class AudioPlayerService : IAudioPlayerService
         try
         {
             var start = OperatingSystem.IsWindows()
-                ? new ProcessStartInfo("powershell", ["-NoProfile", "-Command", $"(New-Object Media.SoundPlayer '{file}').PlaySync()"])
+                ? new ProcessStartInfo("powershell", ["-NoProfile", "-Command", $"(New-Object Media.SoundPlayer '{file.Replace("'", "''")}').PlaySync()"])
                 : new ProcessStartInfo(OperatingSystem.IsMacOS() ? "afplay" : "aplay", OperatingSystem.IsMacOS() ? [file] : ["-q", file]);
             start.UseShellExecute = false;
             start.CreateNoWindow = true;
