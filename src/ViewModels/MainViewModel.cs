@@ -290,9 +290,9 @@ public partial class MainViewModel : ViewModelBase, IDisposable
                 LastMessage = message.Message ?? "Yeni bilgi alındı.";
                 // The new bitmap is assigned before the old one is disposed, so the binding never
                 // holds a disposed image. Missing or undecodable bytes give null.
-                var old = StudentImage; StudentImage = CreateBitmap(message.StudentImage); old?.Dispose();
-                var old2 = ParentImage; ParentImage = CreateBitmap(message.ParentImage); old2?.Dispose();
-                var old3 = CameraImage; CameraImage = CreateBitmap(message.CameraImage); old3?.Dispose();
+                var oldStudentImage = StudentImage; StudentImage = CreateBitmap(message.StudentImage); oldStudentImage?.Dispose();
+                var oldParentImage = ParentImage; ParentImage = CreateBitmap(message.ParentImage); oldParentImage?.Dispose();
+                var oldCameraImage = CameraImage; CameraImage = CreateBitmap(message.CameraImage); oldCameraImage?.Dispose();
             }
             // Fire-and-forget; it runs on the UI thread up to its first real await.
             _ = HandleTcpMessageAsync(message);
